@@ -547,7 +547,7 @@ namespace WtSqlTool
         {
             // Disabled first so the connection dialog opens only once.
             TimerOne.Enabled =  false;
-            SendKeys.Send("%(OC)"); // Alt+O, C: Options > Connection
+            MenuConnection.PerformClick(); // Options > Connection, as Alt+O, C would
         }
 
         private void MenuSave_Click(object sender, System.EventArgs e)
