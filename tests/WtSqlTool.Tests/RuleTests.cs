@@ -1,4 +1,6 @@
+using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using Pelmevia.Utility;
 using Xunit;
 
@@ -28,5 +30,30 @@ namespace WtSqlTool.Tests
             Assert.Equal("", new PelmeviaIniFile(file + ".missing").IniReadValue("Connection", "server"));
         }
 
+        /// <summary>GO after every 100 rows and at the end; SET IDENTITY_INSERT only when the identity column is exported; append keeps the file.</summary>
+        [Fact]
+        public void CreateInsertsBatchesIdentityAndAppend()
+        {
+            string file = Path.Combine(Harness.TempDir(), "big.sql");
+            using (StandIn server = new StandIn())
+            using (SqlConnection conn = server.Connect())
+            {
+                new SqlCommand("create table big (id integer primary key, name varchar(20));"
+                    + "with recursive n(i) as (select 1 union all select i + 1 from n where i < 150) insert into big (id, name) select i, 'row' || i from n;", conn).ExecuteNonQuery();
+                Assert.Equal(150, SqlUtils.CreateInserts(conn, new ExportParms { TableName = "big", FileName = file }));
+                ExportParms nameOnly = new ExportParms { TableName = "big", FileName = file, WhereClause = "id <= 2", AppendToFile = true };
+                nameOnly.IncludedColumns.Add("name");
+                Assert.Equal(2, SqlUtils.CreateInserts(conn, nameOnly));
+            }
+            string[] lines = File.ReadAllLines(file);
+            Assert.Equal(163, lines.Length);
+            Assert.Equal("SET IDENTITY_INSERT [big] ON;", lines[3]);
+            Assert.Equal("insert into big (id,name) values (1,'row1');", lines[4]);
+            Assert.Equal("GO", lines[104]);
+            Assert.Equal("SET IDENTITY_INSERT [big] OFF;", lines[155]);
+            Assert.Equal("GO", lines[156]);
+            Assert.Equal(new[] { "-- Table Name: big", "insert into big (name) values ('row1');", "insert into big (name) values ('row2');", "GO" },
+                lines.Skip(157).Where(l => !l.StartsWith("-----")));
+        }
     }
 }
