@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using System.Text;
+using Pelmevia.Utility;
 
 namespace WtSqlTool
 {
@@ -31,7 +32,7 @@ namespace WtSqlTool
                 // Values are appended without quoting or escaping, so a semicolon inside any field
                 // would split it into extra keywords.
                 sb.Append(";Password=");
-                sb.Append(Password);
+                sb.Append(PswdScrambled ? PelmeviaCrypt.Decrypt(Password) : Password);
                 sb.Append(";packet size=4096");
                 // With Integrated set, SSPI sign-in is added while user id and password stay in
                 // the text.

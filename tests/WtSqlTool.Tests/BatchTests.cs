@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Pelmevia.Utility;
 using Xunit;
 using static WtSqlTool.Tests.Harness;
 
@@ -55,7 +56,7 @@ namespace WtSqlTool.Tests
             Assert.Matches("name=\"Application\"\\s+type=\"string\">[^<]*WtSqlTool.exe<", values);
         }
 
-        /// <summary>A WQL run with listed files with a gap in their numbering and its own script.</summary>
+        /// <summary>A WQL run with a scrambled password, listed files with a gap in their numbering and its own script.</summary>
         [Fact]
         public void WqlFileRunsListedFilesThenItsScript()
         {
@@ -66,7 +67,7 @@ namespace WtSqlTool.Tests
             using (StandIn server = new StandIn("Secret9"))
             {
                 File.WriteAllText(Path.Combine(dir, "run.wql"), "[Connection]\nserver = " + server.Server + "\ndatabase = demo\nlogon = sa\n"
-                    + "password = Secret9\n"
+                    + "password = " + PelmeviaCrypt.Encrypt("Secret9") + "\nscrambled = yes\n"
                     + "[Output]\nFile = out.log\n[Files]\nFile1 = one.sql\nFile2 = two.sql\nFile4 = four.sql\n"
                     + "[begin script]\ninsert into t (name) values ('script');\ngo\nselect name from t order by id\ngo\n"
                     + "[end script]\ninsert into t (name) values ('after end');\n");
