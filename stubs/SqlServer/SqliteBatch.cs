@@ -90,7 +90,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (SqliteException e)
+            catch (Exception e) when (e is SqliteException || e is InvalidOperationException)
             {
                 reply.Error(50000, 16, e.Message);
                 reply.Done(TdsSession.DoneError, 0, 0, inProc);

@@ -49,7 +49,8 @@ namespace SqlServerStandIn
                             }
                             break;
                         case PacketSqlBatch:
-                            m_batch.Run(Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), null, reply, false);
+                            int start = SkipHeaders(message);
+                            m_batch.Run(Encoding.Unicode.GetString(message, start, message.Length - start), null, reply, false);
                             break;
                         case PacketRpc: Rpc(message, reply); break;
                         case PacketAttention: reply.Done(DoneAttention, 0, 0); break;
@@ -58,8 +59,11 @@ namespace SqlServerStandIn
                     Send(reply.ToArray());
                 }
             }
-            catch (IOException)
+            catch (Exception e)
             {
+                // a broken connection or request ends this connection only
+                if (!(e is IOException))
+                    Console.Error.WriteLine(e);
             }
             finally
             {
