@@ -58,7 +58,7 @@ namespace SqlServerStandIn
             {
                 foreach (string statement in Split(sql))
                 {
-                    string keyword = statement.Split(new[] { ' ', '\t', '\r', '\n', '(', '\'' }, 2)[0].ToUpperInvariant();
+                    string keyword = Keyword(statement);
                     if (keyword == "SET")
                     {
                         reply.Done(TdsSession.DoneMore, 0, 0, inProc);
@@ -148,7 +148,13 @@ namespace SqlServerStandIn
 
         static bool IsLineStatement(string statement)
         {
-            return Regex.IsMatch(statement, @"^\s*(PRINT|SET)\b", RegexOptions.IgnoreCase);
+            string keyword = Keyword(statement);
+            return keyword == "PRINT" || keyword == "SET";
+        }
+
+        static string Keyword(string statement)
+        {
+            return Regex.Match(statement, @"^\s*(\w+)").Groups[1].Value.ToUpperInvariant();
         }
 
         void WriteResult(SqliteDataReader rdr, TokenWriter reply, bool inProc)
