@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.Data;
+using System.Globalization;
 using System.Data.SqlClient;
 using System.Collections;
 
@@ -30,7 +31,7 @@ namespace WtSqlTool
 		{
             ArrayList returnList = new ArrayList();
 
-            SqlDataReader rdr = ExecSql(sqlConn, "select * from " + sTableName + " where 1=2"); 
+            SqlDataReader rdr = ExecSql(sqlConn, "select * from [" + sTableName + "] where 1=2"); 
  
             for (int i = 0; i < rdr.FieldCount; i++)
             {
@@ -67,11 +68,15 @@ namespace WtSqlTool
                 quoted = false;
             else if (obj is System.Decimal)
                 quoted = false;
+            else if (obj is System.DateTime)
+                obj = ((DateTime)obj).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
+            else if (obj is byte[])
+                return "0x" + BitConverter.ToString((byte[])obj).Replace("-", "");
             
             StringBuilder sb = new StringBuilder();
             if (quoted)
                 sb.Append("'");
-            sb.Append(FixQuotes(obj.ToString()));
+            sb.Append(FixQuotes(Convert.ToString(obj, CultureInfo.InvariantCulture)));
             if (quoted)
                 sb.Append("'");
 
@@ -143,12 +148,12 @@ namespace WtSqlTool
                 if (i > 0)
                     selClause.Append(',');
 
-                selClause.Append(ep.IncludedColumns[i]);
+                selClause.Append("[" + ep.IncludedColumns[i] + "]");
             }
 
 
-            selClause.Append(" from ");
-            selClause.Append(ep.TableName);
+            selClause.Append(" from [");
+            selClause.Append(ep.TableName + "]");
 
             if (ep.WhereClause.Length > 0)
             {
@@ -180,9 +185,9 @@ namespace WtSqlTool
                         
                         bool firstCol = true;
                         StringBuilder insSql = new StringBuilder();
-                        insSql.Append("insert into ");
+                        insSql.Append("insert into [");
                         insSql.Append(ep.TableName);
-                        insSql.Append(" ");
+                        insSql.Append("] ");
 
                         StringBuilder valsSql = new StringBuilder();
                         valsSql.Append(" values ");
@@ -199,7 +204,7 @@ namespace WtSqlTool
                                 valsSql.Append("(");
                             }
 
-                            insSql.Append(rdr.GetName(i));
+                            insSql.Append("[" + rdr.GetName(i) + "]");
                             valsSql.Append(ColValueToString(rdr.GetValue(i)));
                             
                             firstCol = false;

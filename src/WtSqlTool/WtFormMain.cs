@@ -728,6 +728,7 @@ namespace WtSqlTool
         public static void ExecSql(string sSql)
         {
             bool bFirstRead = true;
+            System.Data.Common.DbDataReader sqlDataReader = null;
             try
             {
                 // Will we allow multiple result data sets to be sent to the console?
@@ -740,15 +741,18 @@ namespace WtSqlTool
                 m_SqlDataAdapter.SelectCommand.CommandTimeout = 300;
                 // SequentialAccess requires each row's columns to be read in ascending order and
                 // only once. Both loops read i = 0..FieldCount-1 exactly once per row.
-                SqlDataReader sqlDataReader = m_SqlDataAdapter.SelectCommand.ExecuteReader(CommandBehavior.SequentialAccess);
+                sqlDataReader = m_SqlDataAdapter.SelectCommand.ExecuteReader(CommandBehavior.SequentialAccess);
                 Hashtable htColWidth = new Hashtable();
+                Hashtable htColName = new Hashtable();
                 int iResults = 0;
 
                 // If we're showing the results in a tabbed structure then do the calc loop, else not
                 if (m_bTabbedResults == true)
                 {
+                    DataSet dsResults = new DataSet();
                     do
                     {
+                        DataTable dtResults = dsResults.Tables.Add();
                         if (sqlDataReader.HasRows == true)
                         {
 
@@ -758,17 +762,22 @@ namespace WtSqlTool
                                 {
                                     for (int i = 0; i < sqlDataReader.FieldCount; i++)
                                     {
-                                        // Widths are keyed by result-set offset plus column index
-                                        // and start at the header length. The offset grows by 10
-                                        // for each set that has rows, so column 2 of the second
-                                        // such set is key 12.
+                                        // Widths and names are keyed by result-set offset plus
+                                        // column index, and widths start at the header length.
+                                        // The offset grows by the column count of each set that
+                                        // has rows, so column 2 of a second set after a 3-column
+                                        // set is key 5.
                                         htColWidth.Add(iResults + i, sqlDataReader.GetName(i).Length);
+                                        htColName.Add(iResults + i, sqlDataReader.GetName(i));
+                                        dtResults.Columns.Add();
                                     }
                                     bFirstRead = false;
                                 }
+                                DataRow drResult = dtResults.Rows.Add();
                                 for (int i = 0; i < sqlDataReader.FieldCount; i++)
                                 {
                                     string sResult = sqlDataReader.GetValue(i).ToString();
+                                    drResult[i] = sResult;
                                     if ((int)htColWidth[iResults + i] < sResult.Length)
                                     {
                                         htColWidth[iResults + i] = sResult.Length;
@@ -777,16 +786,16 @@ namespace WtSqlTool
                             }
                             // Reset so the next result set gets its own width entries.
                             bFirstRead = true;
-                            // 10 is an arbitrary number to start the next result set
-                            iResults += 10;
+                            // The next result set starts after this one's columns
+                            iResults += sqlDataReader.FieldCount;
                         }
                     } while (sqlDataReader.NextResult() == true);
 
                     sqlDataReader.Close();
-                    // The first pass only measures column widths. A SequentialAccess reader cannot
-                    // rewind, so it is closed and the same command is executed again to print. In
-                    // tabbed mode every statement in the batch therefore reaches the server twice.
-                    sqlDataReader = m_SqlDataAdapter.SelectCommand.ExecuteReader(CommandBehavior.SequentialAccess);
+                    // The first pass measures column widths and keeps each value. A SequentialAccess
+                    // reader cannot rewind, so the print pass reads the kept values and the batch
+                    // reaches the server only once.
+                    sqlDataReader = dsResults.CreateDataReader();
                 }
                 // The print pass must advance iResults under the same condition as the measuring
                 // pass, for sets with rows only, or the width lookups below find no entry.
@@ -805,6 +814,7 @@ namespace WtSqlTool
                                     string sColName = sqlDataReader.GetName(i);
                                     if (m_bTabbedResults == true)
                                     {
+                                        sColName = (string)htColName[iResults + i];
                                         // Right-aligns to the widest header or value plus 3
                                         // spaces. For example, header "Id" with longest value
                                         // "12345" pads to 8 characters.
@@ -836,8 +846,8 @@ namespace WtSqlTool
                         // Reset so each result set prints its own header row. A set with no rows
                         // prints neither header nor separator.
                         bFirstRead = true;
-                        // 10 is an arbitrary number to start the next result set
-                        iResults += 10;
+                        // The next result set starts after this one's columns
+                        iResults += sqlDataReader.FieldCount;
                     }
                 }
                 while (sqlDataReader.NextResult() == true);
@@ -845,6 +855,12 @@ namespace WtSqlTool
             }
             catch (Exception ex)
             {
+                // A failing statement leaves the reader open, and an open reader blocks the
+                // connection's next batch.
+                if (sqlDataReader != null)
+                {
+                    sqlDataReader.Close();
+                }
                 Log(ex.Message);
                 if (m_bSilent == false)
                 {
@@ -918,12 +934,13 @@ namespace WtSqlTool
         /// </summary>
         public static void LookForScriptInWQLFile(string sFile, WtConnectionInfo connInfo)
         {
+            StreamReader sr = null;
             try
             {
                 SetConnectionString(connInfo);
                 m_SqlConn.Open();
 
-                StreamReader sr = new StreamReader(sFile, Encoding.GetEncoding(1252));
+                sr = new StreamReader(sFile, Encoding.GetEncoding(1252));
                 StringBuilder sb = new StringBuilder();
                 string sLine = null;
                 // Move to the script section
@@ -986,6 +1003,11 @@ namespace WtSqlTool
             catch (Exception e)
             {
                 Log(e.ToString());
+                if (sr != null)
+                {
+                    sr.Close();
+                }
+                m_SqlConn.Close();
             }
 
         }
@@ -996,12 +1018,13 @@ namespace WtSqlTool
         /// </summary>
         public static void ProcessSqlScriptFile(string sFile, WtConnectionInfo connInfo)
         {
+            StreamReader sr = null;
             try
             {
                 SetConnectionString(connInfo);
                 m_SqlConn.Open();
 
-                StreamReader sr = new StreamReader(sFile, Encoding.GetEncoding(1252));
+                sr = new StreamReader(sFile, Encoding.GetEncoding(1252));
                 StringBuilder sb = new StringBuilder();
                 string sLine = null;
                 while (sr.Peek() > -1)
@@ -1044,6 +1067,11 @@ namespace WtSqlTool
             catch (Exception e)
             {
                 Log(e.ToString());
+                if (sr != null)
+                {
+                    sr.Close();
+                }
+                m_SqlConn.Close();
             }
 
         }
@@ -1410,7 +1438,15 @@ namespace WtSqlTool
             // calls leave it open.
             if (m_SqlConn.State != ConnectionState.Open)
             {
-                m_SqlConn.Open();
+                try
+                {
+                    m_SqlConn.Open();
+                }
+                catch (Exception eErr)
+                {
+                    MessageBox.Show(eErr.Message);
+                    return;
+                }
             }
             dlg.ShowDialog();
 

@@ -11,7 +11,7 @@ namespace SqlServerStandIn
 {
     public class SqliteBatch : IDisposable
     {
-        enum Kind { Int, Float, DateTime, Text }
+        enum Kind { Int, Float, DateTime, Text, Binary }
 
         readonly SqliteConnection m_conn;
 
@@ -188,6 +188,7 @@ namespace SqlServerStandIn
                     case Kind.Int: reply.Byte(0x26); reply.Byte(8); break;
                     case Kind.Float: reply.Byte(0x6D); reply.Byte(8); break;
                     case Kind.DateTime: reply.Byte(0x6F); reply.Byte(8); break;
+                    case Kind.Binary: reply.Byte(0xA5); reply.UShort(0xFFFF); break;
                     default: reply.Byte(0xE7); reply.UShort(0xFFFF); reply.Bytes(TdsSession.Collation); break;
                 }
                 string name = rdr.GetName(i);
@@ -219,6 +220,8 @@ namespace SqlServerStandIn
                 return Kind.DateTime;
             if (values.All(v => v is long))
                 return Kind.Int;
+            if (values.All(v => v is byte[]))
+                return Kind.Binary;
             return values.All(v => v is long || v is double) ? Kind.Float : Kind.Text;
         }
 
@@ -226,7 +229,7 @@ namespace SqlServerStandIn
         {
             if (value is DBNull)
             {
-                if (kind == Kind.Text)
+                if (kind == Kind.Text || kind == Kind.Binary)
                     reply.Long(-1); // PLP null
                 else
                     reply.Byte(0);
@@ -249,7 +252,8 @@ namespace SqlServerStandIn
                     reply.Int((int)Math.Min(Math.Round(dt.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond), 25919999)); // 1/300 s
                     break;
                 default:
-                    byte[] text = Encoding.Unicode.GetBytes(value is byte[] ? "0x" + Convert.ToHexString((byte[])value) : Convert.ToString(value, CultureInfo.InvariantCulture));
+                    byte[] text = kind == Kind.Binary ? (byte[])value
+                        : Encoding.Unicode.GetBytes(value is byte[] ? "0x" + Convert.ToHexString((byte[])value) : Convert.ToString(value, CultureInfo.InvariantCulture));
                     reply.Long(text.Length);
                     if (text.Length > 0)
                     {

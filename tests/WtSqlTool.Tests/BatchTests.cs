@@ -18,7 +18,8 @@ namespace WtSqlTool.Tests
         {
             string dir = TempDir();
             File.WriteAllText(Path.Combine(dir, "script.sql"), "create table t (id integer primary key, name varchar(20));\n"
-                + "insert into t (name) values ('Ann');\ninsert into t (name) values ('Bob');\ngo\nprint 'two rows'\nselect name from t order by id\ngo\n");
+                + "insert into t (name) values ('Ann');\ninsert into t (name) values ('Bob');\nselect 'first' as x;\nselect * from nosuch;\ngo\n"
+                + "print 'two rows'\nselect name from t order by id\ngo\n");
             using (StandIn server = new StandIn())
             {
                 RunProgram(dir, null, "/C", "/S" + server.Server, "/Ddemo", "/Usa", "/P" + server.Password, "/Lrun.log", "/F" + Path.Combine(dir, "script.sql"));
@@ -32,19 +33,24 @@ namespace WtSqlTool.Tests
             }
         }
 
+        /// <summary>Names that need brackets, and values written the same under German regional settings.</summary>
         [Fact]
         public void ExportBlockInScriptWritesInserts()
         {
             string dir = TempDir();
-            File.WriteAllText(Path.Combine(dir, "script.sql"), "create table items (id integer primary key, name varchar(20));\n"
-                + "insert into items (name) values ('pen'), ('pad');\ngo\n"
-                + "[export]\ntable = items\nfield = name\nwhere = name like 'p%'\nfilename = " + Path.Combine(dir, "out.sql") + "\ngo\n");
+            File.WriteAllText(Path.Combine(dir, "script.sql"), "create table [order items] (id integer primary key, [item name] varchar(20), price float, sold datetime, code blob);\n"
+                + "insert into [order items] ([item name], price, sold, code) values ('pen', 1.5, '2024-03-01 09:05:00', x'00ff'), ('pad', 2, null, null), ('ink', 0.5, null, null);\ngo\n"
+                + "[export]\ntable = order items\nfield = item name\nfield = price\nfield = sold\nfield = code\nwhere = price > 1\nfilename = " + Path.Combine(dir, "out.sql") + "\ngo\n");
             using (StandIn server = new StandIn())
             {
-                RunProgram(dir, null, "/C", "/S" + server.Server, "/Ddemo", "/Usa", "/P" + server.Password, "/Lrun.log", "/Fscript.sql");
+                RunProgram(dir, new Dictionary<string, string> { { "LANG", "de_DE.UTF-8" } }, "/C", "/S" + server.Server, "/Ddemo", "/Usa", "/P" + server.Password, "/Lrun.log", "/Fscript.sql");
             }
-            Assert.Equal(new[] { "insert into items (name) values ('pen');", "insert into items (name) values ('pad');", "GO" },
-                File.ReadAllLines(Path.Combine(dir, "out.sql")).Skip(3));
+            Assert.Equal(new[]
+            {
+                "insert into [order items] ([item name],[price],[sold],[code]) values ('pen',1.5,'2024-03-01T09:05:00.000',0x00FF);",
+                "insert into [order items] ([item name],[price],[sold],[code]) values ('pad',2,null,null);",
+                "GO",
+            }, File.ReadAllLines(Path.Combine(dir, "out.sql")).Skip(3));
         }
 
         [Fact]
@@ -80,20 +86,28 @@ namespace WtSqlTool.Tests
             }
         }
 
+        /// <summary>Each batch runs once; a set after one of more than ten columns gets its own widths.</summary>
         [Fact]
         public void WqlTabbedResultsWithoutTimestamps()
         {
             string dir = TempDir();
+            string[] wide = Enumerable.Range(1, 11).Select(i => "c" + i).ToArray();
             using (StandIn server = new StandIn())
             {
                 server.Scalar("create table t (id int, name varchar(20)); insert into t values (7, 'ab'), (12345, 'abcdef');");
                 File.WriteAllText(Path.Combine(dir, "run.wql"), "[Connection]\nserver = " + server.Server + "\ndatabase = demo\nlogon = sa\n"
                     + "password = " + server.Password + "\nsilent = yes\ntimestamp = no\ntabbedresults = yes\nlogsqlscript = no\nlogsqlconninfo = no\n"
-                    + "[begin script]\nselect id, name from t\ngo\n[end script]\n");
+                    + "[begin script]\ninsert into t values (1, 'x');\nselect id, name from t order by id\ngo\n"
+                    + "select " + string.Join(",", wide.Select(c => c.Substring(1) + " as " + c)) + ";\nselect name from t where id = 7\ngo\n[end script]\n");
                 RunProgram(dir, null, "run.wql");
+                Assert.Equal(3L, server.Scalar("select count(*) from t"));
             }
-            Assert.Equal(new[] { "      id     name", "       7       ab", "   12345   abcdef", new string('-', 60) },
-                File.ReadAllLines(Path.Combine(dir, "wql.log")));
+            Assert.Equal(new[]
+            {
+                "      id     name", "       1        x", "       7       ab", "   12345   abcdef", new string('-', 60),
+                string.Concat(wide.Select(c => "   " + c)), string.Concat(wide.Select(c => c.Substring(1).PadLeft(c.Length + 3))), new string('-', 60),
+                "   name", "     ab", new string('-', 60),
+            }, File.ReadAllLines(Path.Combine(dir, "wql.log")));
         }
 
         /// <summary>'#' values are asked for with InputBox; the run then uses the answers.</summary>

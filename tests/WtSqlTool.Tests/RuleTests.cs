@@ -48,11 +48,11 @@ namespace WtSqlTool.Tests
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(163, lines.Length);
             Assert.Equal("SET IDENTITY_INSERT [big] ON;", lines[3]);
-            Assert.Equal("insert into big (id,name) values (1,'row1');", lines[4]);
+            Assert.Equal("insert into [big] ([id],[name]) values (1,'row1');", lines[4]);
             Assert.Equal("GO", lines[104]);
             Assert.Equal("SET IDENTITY_INSERT [big] OFF;", lines[155]);
             Assert.Equal("GO", lines[156]);
-            Assert.Equal(new[] { "-- Table Name: big", "insert into big (name) values ('row1');", "insert into big (name) values ('row2');", "GO" },
+            Assert.Equal(new[] { "-- Table Name: big", "insert into [big] ([name]) values ('row1');", "insert into [big] ([name]) values ('row2');", "GO" },
                 lines.Skip(157).Where(l => !l.StartsWith("-----")));
         }
     }

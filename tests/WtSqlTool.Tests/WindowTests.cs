@@ -101,33 +101,44 @@ namespace WtSqlTool.Tests
             {
                 RunWindow(server, form =>
                 {
-                    Execute(form, "create table items (id integer primary key, name varchar(20), qty int);\n"
-                        + "insert into items (name, qty) values ('O''Brien', 5), ('pad', 1), ('pen', 2);");
+                    Execute(form, "create table [order items] (id integer primary key, name varchar(20), qty int);\n"
+                        + "insert into [order items] (name, qty) values ('O''Brien', 5), ('pad', 1), ('pen', 2);");
                     string message = null;
                     Answer<ExportDialog>(dlg =>
                     {
-                        Find<ComboBox>(dlg, "ComboTable").SelectedItem = "items";
+                        AnswerMessageBox(text => message = text);
+                        Find<ComboBox>(dlg, "ComboTable").SelectedItem = "order items";
                         CheckedListBox columns = Find<CheckedListBox>(dlg, "ListColumns");
                         Assert.Equal(new object[] { "id", "name", "qty" }, columns.Items.Cast<object>().ToArray());
                         columns.SetItemChecked(1, true);
                         columns.SetItemChecked(2, true);
                         Find<TextBox>(dlg, "TextWhere").Text = "qty > 1";
                         Find<TextBox>(dlg, "TextFileName").Text = file;
-                        AnswerMessageBox(text => message = text);
                         Find<Button>(dlg, "ButtonExport").PerformClick();
                         dlg.Close();
                     });
                     Call(form, "mnuExportInserts_Click", form, EventArgs.Empty);
                     Assert.Equal("2 rows exported to " + file, message);
+
+                    // A connection that can't be opened gets a message, not an unhandled exception.
+                    Answer<ConnectionDialog>(dlg =>
+                    {
+                        dlg.TextPassword.Text = "wrong";
+                        Find<Button>(dlg, "ButtonOK").PerformClick();
+                    });
+                    Call(form, "MenuConnection_Click", form, EventArgs.Empty);
+                    AnswerMessageBox(text => message = text);
+                    Call(form, "mnuExportInserts_Click", form, EventArgs.Empty);
+                    Assert.Contains("Login failed for user 'sa'.", message);
                 });
             }
             Assert.Equal(new[]
             {
                 "----------------------------------------------------",
-                "-- Table Name: items",
+                "-- Table Name: order items",
                 "----------------------------------------------------",
-                "insert into items (name,qty) values ('O''Brien',5);",
-                "insert into items (name,qty) values ('pen',2);",
+                "insert into [order items] ([name],[qty]) values ('O''Brien',5);",
+                "insert into [order items] ([name],[qty]) values ('pen',2);",
                 "GO",
             }, File.ReadAllLines(file));
         }

@@ -28,11 +28,13 @@ namespace Pelmevia.Utility
 				RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"Applications\" + shortname + @"\shell\edit\command", true);
 				if(key==null)
 					key = Registry.ClassesRoot.CreateSubKey(@"Applications\"+shortname+@"\shell\edit\command");
-				key.SetValue(null, strName + " \"%1\"");
+				key.SetValue(null, "\"" + strName + "\" \"%1\"");
+				key.Close();
 				key = Registry.ClassesRoot.OpenSubKey(@"Applications\" + shortname + @"\shell\open\command", true);
 				if(key==null)
 					key = Registry.ClassesRoot.CreateSubKey(@"Applications\"+shortname+@"\shell\open\command");
-				key.SetValue(null, strName + " \"%1\"" );
+				key.SetValue(null, "\"" + strName + "\" \"%1\"" );
+				key.Close();
 
 				//FileExts key
 				key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\." + sExt, true);
@@ -45,6 +47,8 @@ namespace Pelmevia.Utility
 					openWithKey = key.CreateSubKey("OpenWithList");
 				openWithKey.SetValue("a",shortname);
 				openWithKey.SetValue("MRUList","a");
+				openWithKey.Close();
+				key.Close();
 			}
 			catch(Exception )
 			{
