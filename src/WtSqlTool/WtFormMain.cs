@@ -37,7 +37,7 @@ namespace WtSqlTool
         private System.Windows.Forms.MenuItem MenuOpen;
         private System.Windows.Forms.MenuItem MenuSave;
         private System.Windows.Forms.MenuItem MenuExit;
-        private System.Windows.Forms.MenuItem menuItem2;
+        private System.Windows.Forms.MenuItem mnuOptions;
         private System.Windows.Forms.ToolBar AppToolBar;
         private System.Windows.Forms.ToolBarButton ExecuteButton;
         private System.Windows.Forms.ImageList AppImages;
@@ -50,8 +50,8 @@ namespace WtSqlTool
         private TabPage pgResults;
         private RichTextBox rtbResults;
         private DataGrid ResultsGrid;
-        private MenuItem menuItem1;
-        private MenuItem menuItem3;
+        private MenuItem mnuHelp;
+        private MenuItem mnuAbout;
         private System.ComponentModel.IContainer components;
 
         static bool m_bSilent = false;
@@ -95,7 +95,7 @@ namespace WtSqlTool
             this.mnuExportInserts = new System.Windows.Forms.MenuItem();
             this.mnuSep1 = new System.Windows.Forms.MenuItem();
             this.MenuExit = new System.Windows.Forms.MenuItem();
-            this.menuItem2 = new System.Windows.Forms.MenuItem();
+            this.mnuOptions = new System.Windows.Forms.MenuItem();
             this.MenuConnection = new System.Windows.Forms.MenuItem();
             this.AppToolBar = new System.Windows.Forms.ToolBar();
             this.ExecuteButton = new System.Windows.Forms.ToolBarButton();
@@ -106,8 +106,8 @@ namespace WtSqlTool
             this.ResultsGrid = new System.Windows.Forms.DataGrid();
             this.pgResults = new System.Windows.Forms.TabPage();
             this.rtbResults = new System.Windows.Forms.RichTextBox();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
-            this.menuItem3 = new System.Windows.Forms.MenuItem();
+            this.mnuHelp = new System.Windows.Forms.MenuItem();
+            this.mnuAbout = new System.Windows.Forms.MenuItem();
             this.tabCtrl.SuspendLayout();
             this.pgGrid.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.ResultsGrid)).BeginInit();
@@ -139,8 +139,8 @@ namespace WtSqlTool
             // 
             this.MainMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this.mnuFile,
-            this.menuItem2,
-            this.menuItem1});
+            this.mnuOptions,
+            this.mnuHelp});
             // 
             // mnuFile
             // 
@@ -182,12 +182,12 @@ namespace WtSqlTool
             this.MenuExit.Text = "&Exit";
             this.MenuExit.Click += new System.EventHandler(this.MenuExit_Click);
             // 
-            // menuItem2
+            // mnuOptions
             // 
-            this.menuItem2.Index = 1;
-            this.menuItem2.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+            this.mnuOptions.Index = 1;
+            this.mnuOptions.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this.MenuConnection});
-            this.menuItem2.Text = "&Options";
+            this.mnuOptions.Text = "&Options";
             // 
             // MenuConnection
             // 
@@ -275,18 +275,18 @@ namespace WtSqlTool
             this.rtbResults.TabIndex = 0;
             this.rtbResults.Text = "";
             // 
-            // menuItem1
+            // mnuHelp
             // 
-            this.menuItem1.Index = 2;
-            this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-            this.menuItem3});
-            this.menuItem1.Text = "&Help";
+            this.mnuHelp.Index = 2;
+            this.mnuHelp.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+            this.mnuAbout});
+            this.mnuHelp.Text = "&Help";
             // 
-            // menuItem3
+            // mnuAbout
             // 
-            this.menuItem3.Index = 0;
-            this.menuItem3.Text = "&About";
-            this.menuItem3.Click += new System.EventHandler(this.menuItem3_Click);
+            this.mnuAbout.Index = 0;
+            this.mnuAbout.Text = "&About";
+            this.mnuAbout.Click += new System.EventHandler(this.mnuAbout_Click);
             // 
             // WtFormMain
             // 
@@ -1457,7 +1457,7 @@ namespace WtSqlTool
 
         }
 
-        private void menuItem3_Click(object sender, EventArgs e)
+        private void mnuAbout_Click(object sender, EventArgs e)
         {
             MessageBox.Show("Version 6.0605", "About");
         }
