@@ -1112,13 +1112,13 @@ namespace WtSqlTool
             if (connInfo.Server.ToLower().StartsWith("#") == true)
             {
                 connInfo.Server = connInfo.Server.Replace("#","");
-                connInfo.Server = InputBox.Show(string.Format("Please enter the name of the pc/server where the database is location.  Also enter the instance name if appropriate:\nExample: (local)\\ContosoDbExpress"), 
+                connInfo.Server = InputBox.Show("Please enter the name of the pc/server where the database is location.  Also enter the instance name if appropriate:\nExample: (local)\\ContosoDbExpress", 
                     "Prompt - Server Name", connInfo.Server, Screen.PrimaryScreen.Bounds.Width / 2, Screen.PrimaryScreen.Bounds.Height / 2, false).Text;
             }
             if (connInfo.Database.ToLower().StartsWith("#") == true)
             {
                 connInfo.Database = connInfo.Database.Replace("#", "");
-                connInfo.Database = InputBox.Show(string.Format("Please enter the name of the database you wish to connect"), 
+                connInfo.Database = InputBox.Show("Please enter the name of the database you wish to connect", 
                     "Prompt - Database Name", connInfo.Database, Screen.PrimaryScreen.Bounds.Width / 2, Screen.PrimaryScreen.Bounds.Height / 2, false).Text;
             }
             if (connInfo.LogonId.ToLower().StartsWith("#") == true)
@@ -1229,7 +1229,7 @@ namespace WtSqlTool
                 {
                     string s = sArgs[i];
                     string sSubArg = s.Substring(1, 1).ToLower();
-                    switch (sSubArg.ToLower())
+                    switch (sSubArg)
                     {
                         case "c":
                             // Command line mode (the first parm)
@@ -1303,7 +1303,6 @@ namespace WtSqlTool
                 }
                 if ((sFile.Length > 0) || (sWqlFile.Length > 0))
                 {
-                    string sFileName;
                     connInfo.Integrated = bIntegrated;
                     connInfo.LogonId = sLogon;
                     connInfo.Server = sServer;
@@ -1314,8 +1313,6 @@ namespace WtSqlTool
                     // shows no progress dialog.
                     if (sFile.Length > 0)
                     {
-                        sFileName = sFile.Split('\\')[sFile.Split('\\').Length - 1];
-                        sFileName = sFileName.Split(':')[sFileName.Split(':').Length - 1];
                         m_bSilent = true;
                         m_dlgProgress = null;
 
@@ -1353,8 +1350,7 @@ namespace WtSqlTool
                             {
                                 Log(connInfo.PrintConnectionString());
                             }
-                            string sExecuteFile = sFile;
-                            ProcessSqlScriptFile(sExecuteFile, connInfo);
+                            ProcessSqlScriptFile(sFile, connInfo);
                         }
                         if (m_dlgProgress != null)
                         {
@@ -1365,8 +1361,6 @@ namespace WtSqlTool
                     else
                     {
                         // Only the wql file
-                        sFileName = sWqlFile.Split('\\')[sWqlFile.Split('\\').Length - 1];
-                        sFileName = sFileName.Split(':')[sFileName.Split(':').Length - 1];
                         if (m_bLogSqlConn_Info == true)
                         {
                             Log(connInfo.PrintConnectionString());

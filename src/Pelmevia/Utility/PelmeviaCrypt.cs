@@ -28,33 +28,27 @@ namespace Pelmevia.Utility {
 		}
         static char RotateCharBitsLeft(char ch)
 		{
-			char c = ch;
-			int i = (int)c; 
-			int o = 0;
-			o = i & 128;
+			int i = ch;
+			int o = i & 128;
 			i = i << 1;
 			if (o>0)
 			{
 				i = i | 1;
 				i = i & 255;
 			}
-			c = (char)i;
-			return c;
+			return (char)i;
 		}
 
         static char RotateCharBitsRight(char ch)
 		{
-			char c = ch;
-			int i = (int)c; 
-			int o = 0;
-			o = i & 1;
+			int i = ch;
+			int o = i & 1;
 			i = i >> 1;
 			if (o>0)
 			{
 				i = i | 128;
 			}
-			c = (char)i;
-			return c;
+			return (char)i;
 		}
 
 
